@@ -74,7 +74,7 @@ namespace WhertherServer1
         /// <returns>时间段个数</returns>
         private int Getconfig()
         {
-            string target = AppDomain.CurrentDomain.BaseDirectory + "WeatherServer.xml";
+            string target = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WeatherServer.xml");
             XmlDocument doc = new XmlDocument();
             doc.Load(target);
             //访问连接部分
