@@ -45,6 +45,10 @@ namespace WhertherServer1
         /// 时间列号
         /// </summary>
         private int timeID = 0;
+        /// <summary>
+        /// 下次访问日期
+        /// </summary>
+        private DateTime timeDate;
 
         /// <summary>
         /// 服务构造函数
@@ -128,12 +132,15 @@ namespace WhertherServer1
                 DateTime now = DateTime.Now;
                 string startTime = now.ToString("HH:mm");
 
+                //今天的时段都已过时，等到明天
+                this.timeDate = now.Date.AddDays(1);
                 for (int i = 0; i < TimeList.Count; i++)
                 {
                     //出发时间已经开始
                     if (string.Compare(TimeList[i], startTime) > 0)
                     {
                         this.timeID = i;
+                        this.timeDate = now.Date;
                         break;
                     }
                 }
@@ -158,16 +165,17 @@ namespace WhertherServer1
             string startTime = now.ToString("HH:mm");
 
             //出发时间已经开始
-            if (string.Compare(TimeList[timeID], startTime) <= 0)
+            if (now.Date >= this.timeDate && string.Compare(TimeList[timeID], startTime) <= 0)
             {
                 //执行一次访问
-                CreateGetHttpResponse(this.mUrl);
+                CreateGetHttpResponse(this.mUrl)?.Close();
                 EventLog.WriteEntry("本次访问时间为：" + TimeList[timeID]);
                 this.timeID++;
                 //到时段末尾，重新开始计算
                 if (this.timeID >= TimeList.Count)
                 {
                     this.timeID = 0;
+                    this.timeDate = now.Date.AddDays(1);
                 }
             }
             else
