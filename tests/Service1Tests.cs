@@ -126,7 +126,7 @@ namespace WhertherServer1.Tests
 
                 // Started after the day's last time, it waits for the next day too.
                 service = new TestService();
-                Logged(service.Start);
+                service.Start();
                 service.Call("TimedEvent");
                 Assert.Equal(3, requests.Count);
             }
