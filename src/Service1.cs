@@ -93,10 +93,10 @@ namespace WhertherServer1
                     //读取二级节点
                     if (n2 != null)
                     {
-                        foreach (XmlNode xi in n2)
+                        foreach (XmlNode xi in n2.SelectNodes("*"))
                         {
-                            // Every child of Times needs a Value attribute. Entries are appended,
-                            // so reading the file again adds duplicates.
+                            // Every element under Times needs a Value attribute; comments are skipped.
+                            // Entries are appended, so reading the file again adds duplicates.
                             TimeList.Add(xi.Attributes["Value"].Value);
                         }
                     }

@@ -29,11 +29,12 @@ namespace WhertherServer1.Tests
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + dir);
         }
 
+        // The times follow a comment, as a hand-written file may have.
         static void Config(string url, params string[] times)
         {
             string items = string.Concat(times.Select(t => "<Time Value=\"" + t + "\"/>"));
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WeatherServer.xml"),
-                "<Weather Value=\"" + url + "\">" + (times.Length > 0 ? "<Times>" + items + "</Times>" : "") + "</Weather>");
+                "<Weather Value=\"" + url + "\">" + (times.Length > 0 ? "<Times><!-- HH:mm -->" + items + "</Times>" : "") + "</Weather>");
         }
 
         // The event log entries that the action writes.
