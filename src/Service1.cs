@@ -49,6 +49,10 @@ namespace WhertherServer1
         /// 下次访问日期
         /// </summary>
         private DateTime timeDate;
+        /// <summary>
+        /// 定时器
+        /// </summary>
+        private System.Timers.Timer timer;
 
         /// <summary>
         /// 服务构造函数
@@ -62,7 +66,7 @@ namespace WhertherServer1
             this.AutoLog = true;
 
             this.mUrl = "http://";
-            System.Timers.Timer timer = new System.Timers.Timer();
+            timer = new System.Timers.Timer();
             //到达时间的时候执行事件  
             timer.Elapsed += new System.Timers.ElapsedEventHandler(TimedEvent);
             // Polls once a minute, matching the minute precision of "HH:mm", so each listed time
@@ -152,6 +156,20 @@ namespace WhertherServer1
         protected override void OnStop()
         {
             EventLog.WriteEntry("天气服务停止");
+        }
+        /// <summary>
+        /// 服务暂停时执行
+        /// </summary>
+        protected override void OnPause()
+        {
+            timer.Stop();
+        }
+        /// <summary>
+        /// 服务继续时执行
+        /// </summary>
+        protected override void OnContinue()
+        {
+            timer.Start();
         }
         /// <summary>
         /// 定时器时间到时执行事件
