@@ -217,8 +217,7 @@ namespace WhertherServer1
             // timer loop.
             try
             {
-                HttpWebRequest request = null;
-                request = WebRequest.Create(url) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
                 // Closes the connection after each call, since calls are hours apart.
                 request.KeepAlive = false;
                 request.Method = "GET";
